@@ -19,6 +19,7 @@ namespace MapTrimmer
             Bitmap newMap = new Bitmap(map.Width, map.Height, PixelFormat.Format24bppRgb);
             Graphics g = Graphics.FromImage(newMap);
             g.DrawImage(map, destination, origin, GraphicsUnit.Pixel);
+            g.Dispose();
             return newMap;
         }
 
@@ -133,10 +134,12 @@ namespace MapTrimmer
                     bmp = RemoveColours(bmp, cl);
                     // The markers are removed before cropping, so neighbour blending still sees
                     // the pixels along the borders that are about to be cut away.
-                    bmp = Trim(bmp, 0, 14, 15, 1);
+                    Bitmap trimmed = Trim(bmp, 0, 14, 15, 1);
+                    bmp.Dispose();
                     // The output name is the input file name, so an existing file in the output
                     // folder is overwritten.
-                    bmp.Save(outputDir + f.Name, ImageFormat.Bmp);
+                    trimmed.Save(outputDir + f.Name, ImageFormat.Bmp);
+                    trimmed.Dispose();
                 }
             }
             catch (Exception e)
