@@ -36,11 +36,9 @@ namespace MapTrimmer
             // the next scanline.
             int offset = bitmapData.Stride - (width * 3);
 
-            // Here "col" counts scanlines and "row" counts pixels within a scanline, the reverse
-            // of the names.
-            for (int col = 0; col < height; ++col, startPtr += offset)
+            for (int row = 0; row < height; ++row, startPtr += offset)
             {
-                for (int row = 0; row < width; ++row, startPtr += 3)
+                for (int col = 0; col < width; ++col, startPtr += 3)
                 {
                     // Pixels are rewritten in place while scanning, so neighbours above and to the
                     // left are already blended values. Those values are then tested again against
@@ -50,35 +48,35 @@ namespace MapTrimmer
                         Colour c = new Colour();
                         // The bounds checks keep every neighbour read inside the locked buffer at
                         // image edges.
-                        if (row > 0) // Column before
+                        if (col > 0) // Column before
                         {
-                            if (col > 0)
+                            if (row > 0)
                             {
                                 c.TestAndAdd(startPtr - bitmapData.Stride - 3, colours); // up
                             }
-                            if (col < height - 1)
+                            if (row < height - 1)
                             {
                                 c.TestAndAdd(startPtr + bitmapData.Stride - 3, colours); // down
                             }
                             c.TestAndAdd(startPtr - 3, colours); // back
                         }
-                        if (row < map.Width - 1) // Column after
+                        if (col < map.Width - 1) // Column after
                         {
-                            if (col > 0)
+                            if (row > 0)
                             {
                                 c.TestAndAdd(startPtr - bitmapData.Stride + 3, colours); // up
                             }
-                            if (col < map.Height - 1)
+                            if (row < map.Height - 1)
                             {
                                 c.TestAndAdd(startPtr + bitmapData.Stride + 3, colours); // down
                             }
                             c.TestAndAdd(startPtr + 3, colours); // forward
                         }
-                        if (col > 0)
+                        if (row > 0)
                         {
                             c.TestAndAdd(startPtr - bitmapData.Stride, colours); // up
                         }
-                        if (col < map.Height - 1)
+                        if (row < map.Height - 1)
                         {
                             c.TestAndAdd(startPtr + bitmapData.Stride, colours); // down
                         }
